@@ -97,7 +97,7 @@ class Launcher : Form
         byte[] payload = Convert.FromBase64String(e.payload);
         using (var rsa = new RSACryptoServiceProvider())
         {
-            rsa.FromXmlString("<RSAKeyValue><Modulus>1MRaDT0o/IG5T2xUjqtoeKd+n4UUZcfgfizucDhSTuCa+EtaimCsw6zl0qJzjsDyh6jeW6Zxi7D6OI1xNReijFguWW18fRhLVR4jD1TPJXNw6hbIVYgu1qA/AxaPRIrk6VXTh/fTszoS9+4P2eKeg3/4xk5OUaBLhN0bc8mPYA4F2D3hZylNEF5fxGTlgwTQnouA5ZKzSvRrCNj2gWE17BpGxYa8QUOcOPE6ocDT+osekUfHf2NLKQXf6aF/jRMUk5/FPwvQ+/eJQjXhVNo7uyy4c25yqcvB/MueTIYtqfTNBG3+GrJx3OB62DVJfgiyZ2SGCpNgm2KmQHH3GhqZ4A39yneBHrRzb2fjtXF9DMwS8B58Wos3yolf+3a//eBdk0BiJwUQ031RLeohENSE3fsJG5DCI7lIHTYGTnTwrpSyA5pzYW++XBy5s40U4e2Rb+SchS0tQSufSdGj9LbaLB7nGq9O+ZRSkdk2KWeGe7+19vqy6s59ZL1slkBm++s9</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>");
+            rsa.FromXmlString(Constants.PublicKey);
             // Nothing from the payload is used until its RSA SHA-256 signature checks out against
             // the built-in public key; any mismatch throws and the caller reports failure.
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(e.signature))) throw new Exception("Release signature is invalid.");
@@ -117,7 +117,7 @@ class Launcher : Form
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             Release r;
             using (var embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineManifest.json"))
-                r = !online && embedded != null ? VerifyEnvelope(new StreamReader(embedded).ReadToEnd()) : VerifyEnvelope(await Http.GetStringAsync("https://clanparty-play.example/releases/latest.json"));
+                r = !online && embedded != null ? VerifyEnvelope(new StreamReader(embedded).ReadToEnd()) : VerifyEnvelope(await Http.GetStringAsync(Constants.Origin + "/releases/latest.json"));
             release = r;
             Version remote = Version.Parse(release.version);
             latest.Text = "Latest version: " + release.version;
@@ -136,10 +136,10 @@ class Launcher : Form
     static string ShaFile(string file) { using (var s = SHA256.Create()) using (var f = File.OpenRead(file)) return BitConverter.ToString(s.ComputeHash(f)).Replace("-", "").ToLowerInvariant(); }
     static string SafeUri(string path)
     {
-        var u = new Uri(new Uri("https://clanparty-play.example"), path);
+        var u = new Uri(new Uri(Constants.Origin), path);
         // Only https URLs on the release host under /files/windows/ are accepted, even if the
         // signed list holds absolute or relative paths that resolve elsewhere.
-        if (u.Scheme != "https" || u.Host != new Uri("https://clanparty-play.example").Host || !u.AbsolutePath.StartsWith("/files/windows/")) throw new Exception("Unexpected update location.");
+        if (u.Scheme != "https" || u.Host != new Uri(Constants.Origin).Host || !u.AbsolutePath.StartsWith("/files/windows/")) throw new Exception("Unexpected update location.");
         return u.AbsoluteUri;
     }
     async Task<byte[]> DownloadChunk(string url)
@@ -333,7 +333,7 @@ class Launcher : Form
         }
         if (args.Contains("--merchant"))
         {
-            Process.Start(new ProcessStartInfo("https://clanparty-play.example/merchant") { UseShellExecute = true });
+            Process.Start(new ProcessStartInfo(Constants.Origin + "/merchant") { UseShellExecute = true });
         }
         else if (args.Contains("--uninstall-run"))
         {
