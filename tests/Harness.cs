@@ -16,18 +16,26 @@ static class Harness
 {
     public static readonly string Repo = FindRepo();
     public static readonly string Launcher = Path.Combine(Repo, "out", "DockPartyLauncher.exe");
-    /// <summary>Every URL handed to the system's opener: a recording xdg-open stands first on PATH.</summary>
+    /// <summary>Every URL handed to the system's opener that Opener prepared, one a line.</summary>
     public static readonly string Opened = Path.Combine(Path.GetTempPath(), "dockparty-opened-" + Guid.NewGuid().ToString("N"));
+    static readonly string Hooks = Opened + "-path";
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
     static readonly HttpClient Http = new HttpClient(new HttpClientHandler { UseProxy = false });
 
-    static Harness()
+    static Harness() { Environment.SetEnvironmentVariable("PATH", Hooks + ":" + Environment.GetEnvironmentVariable("PATH")); }
+    /// <summary>
+    /// Records the URL when it is opened. Mono's shell execute here never reaches xdg-open: it only runs
+    /// a program found on PATH under the URL's own name, so one that records the URL stands there.
+    /// </summary>
+    public static void Opener(string url)
     {
-        var bin = Opened + "-bin"; Directory.CreateDirectory(bin);
-        File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + Opened + "\"\n");
-        Output("chmod", "+x \"" + Path.Combine(bin, "xdg-open") + "\"");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var file = Path.Combine(Hooks, url.Replace("://", ":/"));
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllText(file, "#!/bin/sh\necho '" + url + "' >> '" + Opened + "'\n");
+        Output("chmod", "+x \"" + file + "\"");
+        File.Delete(Opened);
     }
+    public static bool WasOpened(string url) { return File.Exists(Opened) && File.ReadAllLines(Opened).Contains(url); }
     static string FindRepo()
     {
         var directory = AppDomain.CurrentDomain.BaseDirectory;
@@ -100,29 +108,39 @@ static class Harness
     }
 }
 
-/// <summary>A message loop of the program's own on a thread of the test, as Application.Run gives it.</summary>
+/// <summary>
+/// The program's own objects on one message loop, as Application.Run gives it. Every test shares the one loop thread:
+/// Mono's WinForms hands every synchronization context's calls to the first thread that made one.
+/// </summary>
 sealed class Ui : IDisposable
 {
-    public SynchronizationContext Context;
+    static readonly SynchronizationContext Context = Loop();
     public ApplicationContext App;
-    readonly Thread thread;
-    public Ui(Func<ApplicationContext> create)
+    readonly ManualResetEventSlim ended = new ManualResetEventSlim();
+    static SynchronizationContext Loop()
     {
+        SynchronizationContext context = null;
         using (var ready = new ManualResetEventSlim())
         {
-            thread = new Thread(() =>
+            var thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                Context = SynchronizationContext.Current;
-                try { App = create(); } finally { ready.Set(); }
-                Application.Run(App);
+                SynchronizationContext.SetSynchronizationContext(context = new WindowsFormsSynchronizationContext());
+                ready.Set();
+                Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA); thread.Start(); ready.Wait();
         }
+        return context;
+    }
+    public Ui(Func<ApplicationContext> create)
+    {
+        App = Send(create);
+        App.ThreadExit += delegate { ended.Set(); };
+        Send(() => { App.MainForm?.Show(); return 0; });
     }
     public T Send<T>(Func<T> work) { T result = default(T); Context.Send(_ => result = work(), null); return result; }
     public void Post(Action work) { Context.Post(_ => work(), null); }
-    public bool Ended(int milliseconds) { return thread.Join(milliseconds); }
+    public bool Ended(int milliseconds) { return ended.Wait(milliseconds); }
     /// <summary>Clicks the item with this text in the tray menu that MerchantRuntime builds.</summary>
     public void Click(string item)
     {
@@ -151,7 +169,6 @@ sealed class Ui : IDisposable
     }
     public void Dispose()
     {
-        Post(() => { App.ExitThread(); Application.ExitThread(); });
-        thread.Join(15000);
+        Send(() => { App.ExitThread(); App.MainForm?.Close(); return 0; });
     }
 }

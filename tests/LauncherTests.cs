@@ -121,3 +121,20 @@ public class LauncherTests
         finally { Harness.Clean(root); Harness.Clean(home); }
     }
 }
+
+/// <summary>Job 4: the merchant control app in the root has the launcher open the merchant web app.</summary>
+public class MerchantControlTests
+{
+    [Fact]
+    public void ControlAppOpensTheMerchantWebApp()
+    {
+        var root = Harness.NewRoot();
+        try
+        {
+            Harness.Opener(Constants.Origin + "/merchant");
+            using (var control = Harness.Start(Path.Combine(root, "CLANPARTY-Merchant-Control.exe"), "")) Assert.True(control.WaitForExit(30000));
+            Harness.WaitFor(() => Harness.WasOpened(Constants.Origin + "/merchant"), 30, "the merchant web app's address");
+        }
+        finally { Harness.Clean(root); }
+    }
+}
