@@ -134,9 +134,8 @@ sealed class Ui : IDisposable
     }
     public Ui(Func<ApplicationContext> create)
     {
-        App = Send(create);
+        App = Send(() => { var app = create(); app.MainForm?.Show(); return app; });
         App.ThreadExit += delegate { ended.Set(); };
-        Send(() => { App.MainForm?.Show(); return 0; });
     }
     public T Send<T>(Func<T> work) { T result = default(T); Context.Send(_ => result = work(), null); return result; }
     public void Post(Action work) { Context.Post(_ => work(), null); }
