@@ -19,13 +19,8 @@ public class BackgroundTests
     {
         var id = (string)Harness.Room(root, "/api/merchant/commands", command)["requestId"];
         Dictionary<string, object> result = null;
-        Harness.WaitFor(() => (result = ((System.Collections.IEnumerable)Harness.Room(root, "/api/merchant/device")["results"]).Cast<Dictionary<string, object>>().FirstOrDefault(r => (string)r["requestId"] == id)) != null, 30, "the command's result");
+        Harness.WaitFor(() => (result = Harness.Results(root).FirstOrDefault(r => (string)r["requestId"] == id)) != null, 30, "the command's result");
         return result;
-    }
-    static int[] Bounds(string root)
-    {
-        var window = Harness.GameWindow(root);
-        return new[] { "Absolute upper-left X", "Absolute upper-left Y", "Width", "Height" }.Select(k => int.Parse(window[k])).ToArray();
     }
 
     [Fact]
@@ -49,13 +44,13 @@ public class BackgroundTests
         var root = Serve();
         try
         {
-            var display = Harness.Output("xdotool", "getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();
+            var display = Harness.Display();
             int width = display[0] / 2, height = display[1] / 2;
             Assert.Equal(true, Command(root, new { command = "show", position = "top-left", size = 50 })["ok"]);
-            Assert.Equal(new[] { 0, 0, width, height }, Bounds(root));
+            Assert.Equal(new[] { 0, 0, width, height }, Harness.GameBounds(root));
             Assert.True(Harness.GameVisible(root));
             Assert.Equal(true, Command(root, new { command = "layout", position = "bottom-right" })["ok"]);
-            Assert.Equal(new[] { display[0] - width, display[1] - height, width, height }, Bounds(root));
+            Assert.Equal(new[] { display[0] - width, display[1] - height, width, height }, Harness.GameBounds(root));
             Assert.True(Harness.GameVisible(root));
             Assert.Equal(true, Command(root, new { command = "hide" })["ok"]);
             Assert.False(Harness.GameVisible(root));

@@ -87,6 +87,14 @@ static class Harness
             .ToDictionary(p => p[0].Trim(), p => p[1].Trim());
     }
     public static bool GameVisible(string root) { return GameWindow(root)["Map State"] == "IsViewable"; }
+    /// <summary>The game window's left, top, width and height on the display.</summary>
+    public static int[] GameBounds(string root)
+    {
+        var window = GameWindow(root);
+        return new[] { "Absolute upper-left X", "Absolute upper-left Y", "Width", "Height" }.Select(k => int.Parse(window[k])).ToArray();
+    }
+    /// <summary>The display's width and height.</summary>
+    public static int[] Display() { return Output("xdotool", "getdisplaygeometry").Split(' ').Select(int.Parse).ToArray(); }
     public static string Origin(string root) { return "http://127.0.0.1:" + File.ReadAllText(Path.Combine(root, "control", "service-port.txt")).Trim(); }
     /// <summary>Calls the room service stand-in as the merchant's phone does, signed in with the session if given.</summary>
     public static Dictionary<string, object> Room(string root, string path, object body = null, string session = null)
@@ -102,6 +110,8 @@ static class Harness
         }
     }
     public static Dictionary<string, object> DeviceState(string root) { return (Dictionary<string, object>)Room(root, "/api/merchant/device")["state"]; }
+    /// <summary>The results the service has posted to the room service, oldest first.</summary>
+    public static IEnumerable<Dictionary<string, object>> Results(string root) { return ((System.Collections.IEnumerable)Room(root, "/api/merchant/device")["results"]).Cast<Dictionary<string, object>>(); }
     public static T Field<T>(object target, string name)
     {
         return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(target);

@@ -36,12 +36,11 @@ public class TrayTests
             {
                 ui.Click("Show game");
                 Harness.WaitFor(() => Harness.GameVisible(root), 30, "the game to show");
-                var display = Harness.Output("xdotool", "getdisplaygeometry").Split(' ').Select(int.Parse).ToArray();
+                var display = Harness.Display();
                 int width = (int)Math.Round(display[0] * 0.6), height = (int)Math.Round(display[1] * 0.6);
-                var window = Harness.GameWindow(root);
-                Assert.Equal(new[] { (display[0] - width) / 2, (display[1] - height) / 2, width, height }, new[] { "Absolute upper-left X", "Absolute upper-left Y", "Width", "Height" }.Select(k => int.Parse(window[k])));
+                Assert.Equal(new[] { (display[0] - width) / 2, (display[1] - height) / 2, width, height }, Harness.GameBounds(root));
                 Harness.WaitFor(() => Harness.DeviceState(root)["visible"].Equals(true), 30, "the result");
-                var result = ((System.Collections.IEnumerable)Harness.Room(root, "/api/merchant/device")["results"]).Cast<System.Collections.Generic.Dictionary<string, object>>().Last();
+                var result = Harness.Results(root).Last();
                 Assert.Null(result["requestId"]);
                 Assert.Equal("Screen updated from PC tray", result["message"]);
                 ui.Click("Hide game");
