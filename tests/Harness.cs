@@ -38,7 +38,7 @@ static class Harness
     public static bool WasOpened(string url) { return File.Exists(Opened) && File.ReadAllLines(Opened).Contains(url); }
     static string FindRepo()
     {
-        var directory = AppDomain.CurrentDomain.BaseDirectory;
+        var directory = Path.GetDirectoryName(typeof(Harness).Assembly.Location);
         while (!File.Exists(Path.Combine(directory, "out", "DockPartyLauncher.exe"))) directory = Path.GetDirectoryName(directory.TrimEnd('/'));
         return directory;
     }
