@@ -49,14 +49,15 @@ static class Harness
         if (layOut) Output("sh", Path.Combine(Repo, "stubs", "lay-out-root") + " " + root);
         return root;
     }
-    public static Process Start(string file, string arguments)
-    {
-        return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-    }
+    /// <summary>
+    /// Starts the program with the runner's own output. A pipe of the test's would close when the test is done with the
+    /// process, and a program that the process starts in turn could die writing to it.
+    /// </summary>
+    public static Process Start(string file, string arguments) { return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false }); }
     public static Process Launch(string arguments) { return Start("mono", "\"" + Launcher + "\" " + arguments); }
     public static string Output(string file, string arguments)
     {
-        using (var process = Start(file, arguments)) { var text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text.Trim(); }
+        using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true })) { var text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text.Trim(); }
     }
     public static void WaitFor(Func<bool> condition, int seconds, string what)
     {
