@@ -290,7 +290,7 @@ sealed class MerchantRuntime : ApplicationContext
         if (handle==IntPtr.Zero) throw new Exception("Game window did not become ready.");
         // The style is captured before hiding. Start fails outright if the window stays visible.
         oldStyle=GetWindowLong(handle,-16); ShowWindow(handle,SW_HIDE); if (IsWindowVisible(handle)) throw new Exception("Could not hide the game window.");
-        state.visible=false; ready=true; tray.Text="CLANPARTY · Hidden · Port "+port; await Heartbeat();
+        state.visible=false; ready=true; restarts=0; tray.Text="CLANPARTY · Hidden · Port "+port; await Heartbeat();
         }
         catch (Exception ex) { Log(ex); StopOwned(); ready=false; state.visible=false; tray.Text="CLANPARTY · Service unavailable"; if (++restarts<=3) restartAt=DateTime.UtcNow.AddSeconds(5); else tray.ShowBalloonTip(7000,"CLANPARTY could not start",ex.Message+" Use Restart service from the tray menu.",ToolTipIcon.Error); }
         finally { starting=false; }

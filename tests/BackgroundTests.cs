@@ -31,9 +31,13 @@ public class BackgroundTests
         {
             Assert.False(Harness.GameVisible(root));
             Assert.Single(Harness.RoomService(root));
-            var first = Harness.Game(root).Single();
-            using (var game = Process.GetProcessById(first)) game.Kill();
-            Harness.WaitFor(() => Harness.Game(root).Single() != first && Harness.DeviceState(root)["visible"].Equals(false) && !Harness.GameVisible(root), 60, "the game to come back hidden");
+            // A successful start gives fresh retries, so a fourth crash is restarted too.
+            for (int crash = 1; crash <= 4; crash++)
+            {
+                var first = Harness.Game(root).Single();
+                using (var game = Process.GetProcessById(first)) game.Kill();
+                Harness.WaitFor(() => Harness.Game(root).Single() != first && Harness.DeviceState(root)["visible"].Equals(false) && !Harness.GameVisible(root), 60, "the game to come back hidden");
+            }
         }
         finally { Harness.Clean(root); }
     }
