@@ -118,6 +118,8 @@ class Launcher : Form
             Release r;
             using (var embedded = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineManifest.json"))
                 r = !online && embedded != null ? VerifyEnvelope(new StreamReader(embedded).ReadToEnd()) : VerifyEnvelope(await Http.GetStringAsync(Constants.Origin + "/releases/latest.json"));
+            // An install that began while the release was being fetched keeps the release it took.
+            if (busy) return;
             release = r;
             Version remote = Version.Parse(release.version);
             latest.Text = "Latest version: " + release.version;
