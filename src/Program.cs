@@ -465,7 +465,9 @@ sealed class MerchantRuntime : ApplicationContext
         try { if (game != null && !game.HasExited) { game.CloseMainWindow(); if (!game.WaitForExit(3000)) game.Kill(); } } catch {}
         try { if (playerKeeper != null && !playerKeeper.HasExited) playerKeeper.Kill(); } catch {}
         try { if (bridge != null && !bridge.HasExited) bridge.Kill(); } catch {}
-        // References are cleared so health checks see the processes as gone until the next Start.
+        // The process objects are disposed and their references cleared, so health checks see the
+        // processes as gone until the next Start.
+        if (game != null) game.Dispose(); if (playerKeeper != null) playerKeeper.Dispose(); if (bridge != null) bridge.Dispose();
         game=null; playerKeeper=null; bridge=null; handle=IntPtr.Zero;
     }
     protected override void ExitThreadCore()
