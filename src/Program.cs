@@ -23,7 +23,7 @@ sealed class MerchantRuntime : ApplicationContext
     string key, origin;
     int port;
     bool polling, stopping, ready, starting, desiredVisible;
-    int retryTicks;
+    int heartbeatTicks;
     int restarts;
     DateTime restartAt = DateTime.MaxValue;
     WindowState state = new WindowState();
@@ -322,7 +322,7 @@ sealed class MerchantRuntime : ApplicationContext
                 foreach (var command in queue.commands) { try { Apply(command); await Result(command.requestId, true, "Screen updated"); } catch (Exception ex) { await Result(command.requestId, false, ex.Message); } }
             // The heartbeat is sent every fourth tick, so about once a second at the 250 ms
             // interval.
-            if (++retryTicks>=4) { retryTicks=0; await Heartbeat(); }
+            if (++heartbeatTicks>=4) { heartbeatTicks=0; await Heartbeat(); }
         }
         catch (Exception ex) { Log(ex); } finally { polling = false; }
     }
@@ -350,7 +350,7 @@ sealed class MerchantRuntime : ApplicationContext
         bool positioned = SetWindowPos(handle, new IntPtr(-1), r.left, r.top, width, height, flags);
         // If topmost failed or the exstyle lacks WS_EX_TOPMOST (8), the window is re-shown without
         // a z-order change.
-        if (!positioned || (GetWindowLong(handle, -20) & 8) == 0) positioned = SetWindowPos(handle, IntPtr.Zero, r.left, r.top, width, height, flags);
+        if (!positioned || (GetWindowLong(handle, -20) & 8) == 0) SetWindowPos(handle, IntPtr.Zero, r.left, r.top, width, height, flags);
         ShowWindow(handle, 4);
         if (!IsWindowVisible(handle)) throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
     }
@@ -372,19 +372,19 @@ sealed class MerchantRuntime : ApplicationContext
         var screenId=command.screen ?? state.screen;
         var screen=string.IsNullOrEmpty(screenId)?Screen.PrimaryScreen:Array.Find(Screen.AllScreens,delegate(Screen s){return s.DeviceName==screenId;});
         if (screen==null) throw new Exception("Selected display is no longer connected.");
-        var work=screen.Bounds;
+        var bounds=screen.Bounds;
         // Bounds are the whole display, taskbar included. Fullscreen ignores both size and
         // position.
-        int width=fullscreen?work.Width:(int)Math.Round(work.Width*size/100.0), height=fullscreen?work.Height:(int)Math.Round(work.Height*size/100.0);
-        int x=work.Left+(work.Width-width)/2, y=work.Top+(work.Height-height)/2;
+        int width=fullscreen?bounds.Width:(int)Math.Round(bounds.Width*size/100.0), height=fullscreen?bounds.Height:(int)Math.Round(bounds.Height*size/100.0);
+        int x=bounds.Left+(bounds.Width-width)/2, y=bounds.Top+(bounds.Height-height)/2;
         if (!fullscreen)
         {
-            if (position.Contains("left")) x=work.Left;
+            if (position.Contains("left")) x=bounds.Left;
             // Right and bottom placement subtract the size, so the window ends flush with the
             // display edge.
-            if (position.Contains("right")) x=work.Right-width;
-            if (position.StartsWith("top")) y=work.Top;
-            if (position.StartsWith("bottom")) y=work.Bottom-height;
+            if (position.Contains("right")) x=bounds.Right-width;
+            if (position.StartsWith("top")) y=bounds.Top;
+            if (position.StartsWith("bottom")) y=bounds.Bottom-height;
         }
         // "layout" keeps the current visibility, while "show" forces the window visible.
         bool visible=(command.command=="show") || state.visible;
