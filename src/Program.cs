@@ -166,7 +166,7 @@ sealed class MerchantRuntime : ApplicationContext
         var menu = new ContextMenuStrip();
         menu.Items.Add("Open merchant controls", null, delegate { OpenControls(); });
         menu.Items.Add("Venue setup & backups", null, delegate { if (ready) Process.Start(new ProcessStartInfo(origin + "/merchant/access.html") { UseShellExecute = true }); });
-        menu.Items.Add("Reset merchant password", null, async delegate { await ResetMerchantPassword(); });            
+        menu.Items.Add("Reset merchant password", null, async delegate { await ResetMerchantPassword(); });
         menu.Items.Add("Pair merchant device", null, async delegate { await ShowPairing(); });
         menu.Items.Add("Reset merchant pairing", null, async delegate { await ResetPairing(); });
         menu.Items.Add("Show game", null, async delegate { await LocalVisibility(true); });
@@ -242,55 +242,55 @@ sealed class MerchantRuntime : ApplicationContext
         if (stopping || starting) return; starting=true; desiredVisible=false; restartAt=DateTime.MaxValue;
         try
         {
-        var current = json.Deserialize<Launcher.Installation>(File.ReadAllText(Path.Combine(root, "current.json")));
-        string dir = Path.GetFullPath(current.path);
-        // The installed path must sit under root\versions\. The trailing separator keeps a sibling
-        // such as "versions2" from passing.
-        if (!dir.StartsWith(Path.Combine(root, "versions") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid installed version path.");
-        key = DeviceKey(); http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
-        port = ChooseServicePort(stateDir); origin = "http://127.0.0.1:" + port;
-        Directory.CreateDirectory(Path.Combine(dir, ".runtime"));
-        var serve = new ProcessStartInfo(Path.Combine(dir, "node.exe"), "server/index.mjs") { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true };
-        serve.EnvironmentVariables["PORT"] = port.ToString(); serve.EnvironmentVariables["DOCK_DEVICE_KEY"] = key; serve.EnvironmentVariables["DOCK_STATE_DIR"] = stateDir;
-        bridge = Process.Start(serve);
-        bool online = false;
-        // Waits up to about ten seconds, in 100 ms steps, until the pairing endpoint returns a
-        // merchant URL.
-        for (int i = 0; i < 100 && !stopping; i++)
-        {
-            await System.Threading.Tasks.Task.Delay(100);
-            if (bridge.HasExited) throw new Exception("Local room service exited.");
-            try { var pairing=json.Deserialize<Pairing>(await http.GetStringAsync(origin + "/api/device/pairing")); if (pairing!=null && !string.IsNullOrEmpty(pairing.merchantUrl)) { online=true; break; } } catch {}
-        }
-        if (stopping) return;
-        if (!online) throw new Exception("Local room service did not start.");
-        var displays=Screen.AllScreens;
-        Screen initialDisplay=Array.Find(displays,delegate(Screen s){return s.DeviceName==state.screen;});
-        // A saved display that is gone falls back to the first non-primary display, then to the
-        // primary one.
-        if (initialDisplay==null) initialDisplay=Array.Find(displays,delegate(Screen s){return !s.Primary;}) ?? Screen.PrimaryScreen;
-        state.screen=initialDisplay.DeviceName;
-        // The game's monitor argument is 1-based, hence the +1 on the array index.
-        int initialMonitor=Array.FindIndex(displays,delegate(Screen s){return s.DeviceName==initialDisplay.DeviceName;})+1;
-        var run = new ProcessStartInfo(Path.Combine(dir, "Builds", "Windows", "DockParty.exe"), "-monitor " + initialMonitor + " -screen-fullscreen 0 -screen-width " + initialDisplay.Bounds.Width + " -screen-height " + initialDisplay.Bounds.Height)
-        {
-            WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = false, WindowStyle = ProcessWindowStyle.Normal
-        };
-        run.EnvironmentVariables["DOCK_START_HIDDEN"] = "1"; run.EnvironmentVariables["DOCK_DEVICE_KEY"] = key; run.EnvironmentVariables["DOCK_STATE_DIR"] = stateDir;
-        run.EnvironmentVariables["DOCK_BRIDGE_CONFIG"] = Path.Combine(dir, ".runtime", "bridge.json");
-        game = await StartPlayerViaNode(run,dir);
-        // Waits up to about ten seconds, in 50 ms steps, for the game's window to appear.
-        for (int i = 0; i < 200 && !stopping; i++)
-        {
-            await System.Threading.Tasks.Task.Delay(50);
-            if (game.HasExited) throw new Exception("Game exited before its window was ready.");
-            handle=FindOwnedWindow(game.Id); if (handle!=IntPtr.Zero) break;
-        }
-        if (stopping) return;
-        if (handle==IntPtr.Zero) throw new Exception("Game window did not become ready.");
-        // The style is captured before hiding. Start fails outright if the window stays visible.
-        oldStyle=GetWindowLong(handle,-16); ShowWindow(handle,SW_HIDE); if (IsWindowVisible(handle)) throw new Exception("Could not hide the game window.");
-        state.visible=false; ready=true; restarts=0; tray.Text="CLANPARTY · Hidden · Port "+port; await Heartbeat();
+            var current = json.Deserialize<Launcher.Installation>(File.ReadAllText(Path.Combine(root, "current.json")));
+            string dir = Path.GetFullPath(current.path);
+            // The installed path must sit under root\versions\. The trailing separator keeps a sibling
+            // such as "versions2" from passing.
+            if (!dir.StartsWith(Path.Combine(root, "versions") + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new Exception("Invalid installed version path.");
+            key = DeviceKey(); http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", key);
+            port = ChooseServicePort(stateDir); origin = "http://127.0.0.1:" + port;
+            Directory.CreateDirectory(Path.Combine(dir, ".runtime"));
+            var serve = new ProcessStartInfo(Path.Combine(dir, "node.exe"), "server/index.mjs") { WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = true };
+            serve.EnvironmentVariables["PORT"] = port.ToString(); serve.EnvironmentVariables["DOCK_DEVICE_KEY"] = key; serve.EnvironmentVariables["DOCK_STATE_DIR"] = stateDir;
+            bridge = Process.Start(serve);
+            bool online = false;
+            // Waits up to about ten seconds, in 100 ms steps, until the pairing endpoint returns a
+            // merchant URL.
+            for (int i = 0; i < 100 && !stopping; i++)
+            {
+                await System.Threading.Tasks.Task.Delay(100);
+                if (bridge.HasExited) throw new Exception("Local room service exited.");
+                try { var pairing=json.Deserialize<Pairing>(await http.GetStringAsync(origin + "/api/device/pairing")); if (pairing!=null && !string.IsNullOrEmpty(pairing.merchantUrl)) { online=true; break; } } catch {}
+            }
+            if (stopping) return;
+            if (!online) throw new Exception("Local room service did not start.");
+            var displays=Screen.AllScreens;
+            Screen initialDisplay=Array.Find(displays,delegate(Screen s){return s.DeviceName==state.screen;});
+            // A saved display that is gone falls back to the first non-primary display, then to the
+            // primary one.
+            if (initialDisplay==null) initialDisplay=Array.Find(displays,delegate(Screen s){return !s.Primary;}) ?? Screen.PrimaryScreen;
+            state.screen=initialDisplay.DeviceName;
+            // The game's monitor argument is 1-based, hence the +1 on the array index.
+            int initialMonitor=Array.FindIndex(displays,delegate(Screen s){return s.DeviceName==initialDisplay.DeviceName;})+1;
+            var run = new ProcessStartInfo(Path.Combine(dir, "Builds", "Windows", "DockParty.exe"), "-monitor " + initialMonitor + " -screen-fullscreen 0 -screen-width " + initialDisplay.Bounds.Width + " -screen-height " + initialDisplay.Bounds.Height)
+            {
+                WorkingDirectory = dir, UseShellExecute = false, CreateNoWindow = false, WindowStyle = ProcessWindowStyle.Normal
+            };
+            run.EnvironmentVariables["DOCK_START_HIDDEN"] = "1"; run.EnvironmentVariables["DOCK_DEVICE_KEY"] = key; run.EnvironmentVariables["DOCK_STATE_DIR"] = stateDir;
+            run.EnvironmentVariables["DOCK_BRIDGE_CONFIG"] = Path.Combine(dir, ".runtime", "bridge.json");
+            game = await StartPlayerViaNode(run,dir);
+            // Waits up to about ten seconds, in 50 ms steps, for the game's window to appear.
+            for (int i = 0; i < 200 && !stopping; i++)
+            {
+                await System.Threading.Tasks.Task.Delay(50);
+                if (game.HasExited) throw new Exception("Game exited before its window was ready.");
+                handle=FindOwnedWindow(game.Id); if (handle!=IntPtr.Zero) break;
+            }
+            if (stopping) return;
+            if (handle==IntPtr.Zero) throw new Exception("Game window did not become ready.");
+            // The style is captured before hiding. Start fails outright if the window stays visible.
+            oldStyle=GetWindowLong(handle,-16); ShowWindow(handle,SW_HIDE); if (IsWindowVisible(handle)) throw new Exception("Could not hide the game window.");
+            state.visible=false; ready=true; restarts=0; tray.Text="CLANPARTY · Hidden · Port "+port; await Heartbeat();
         }
         catch (Exception ex) { Log(ex); StopOwned(); ready=false; state.visible=false; tray.Text="CLANPARTY · Service unavailable"; if (++restarts<=3) restartAt=DateTime.UtcNow.AddSeconds(5); else tray.ShowBalloonTip(7000,"CLANPARTY could not start",ex.Message+" Use Restart service from the tray menu.",ToolTipIcon.Error); }
         finally { starting=false; }
