@@ -102,10 +102,10 @@ class Launcher : Form
             // the built-in public key; any mismatch throws and the caller reports failure.
             if (!rsa.VerifyData(payload, CryptoConfig.MapNameToOID("SHA256"), Convert.FromBase64String(e.signature))) throw new Exception("Release signature is invalid.");
         }
-        var r = Json.Deserialize<Release>(System.Text.Encoding.UTF8.GetString(payload)); Version vv;
+        var r = Json.Deserialize<Release>(System.Text.Encoding.UTF8.GetString(payload)); Version parsed;
         // A release without a parseable version or with no chunks is rejected here, so later code
         // can call Version.Parse and iterate chunks without extra checks.
-        if (!Version.TryParse(r.version, out vv) || r.chunks == null || r.chunks.Length == 0) throw new Exception("Invalid release.");
+        if (!Version.TryParse(r.version, out parsed) || r.chunks == null || r.chunks.Length == 0) throw new Exception("Invalid release.");
         return r;
     }
     async Task Check(bool online = false)
@@ -207,14 +207,14 @@ class Launcher : Form
             Directory.CreateDirectory(Root); Directory.CreateDirectory(Path.Combine(Root, "downloads")); Directory.CreateDirectory(Path.Combine(Root, "versions"));
             string archive = Path.Combine(Root, "downloads", release.version + ".zip");
             long done = 0;
-            using (var l1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineArchive.zip"))
-            using (var l2 = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineManifest.json"))
+            using (var embeddedArchive = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineArchive.zip"))
+            using (var embeddedManifest = Assembly.GetExecutingAssembly().GetManifestResourceStream("OfflineManifest.json"))
             {
                 // The embedded archive is used only when its own signed manifest names the same
                 // version as the selected release; otherwise every chunk is downloaded.
-                if (l1 != null && l2 != null && VerifyEnvelope(new StreamReader(l2).ReadToEnd()).version == release.version)
+                if (embeddedArchive != null && embeddedManifest != null && VerifyEnvelope(new StreamReader(embeddedManifest).ReadToEnd()).version == release.version)
                 {
-                    using (var output = File.Create(archive)) { await l1.CopyToAsync(output); }
+                    using (var output = File.Create(archive)) { await embeddedArchive.CopyToAsync(output); }
                     // Counts the archive as fully received so progress math stays consistent; the
                     // real size and hash check follows below.
                     done = release.size;
@@ -326,10 +326,10 @@ class Launcher : Form
         MerchantRuntime.EnablePhysicalPixels();
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        int owner = Array.IndexOf(args, "--installation-root");
-        if (owner >= 0 && owner + 1 < args.Length)
+        int rootIndex = Array.IndexOf(args, "--installation-root");
+        if (rootIndex >= 0 && rootIndex + 1 < args.Length)
         {
-            Root = InstallLifecycle.ValidateRoot(args[owner + 1]);
+            Root = InstallLifecycle.ValidateRoot(args[rootIndex + 1]);
             // A custom root is isolated unless --normal-installation is also passed.
             InstallLifecycle.Isolated = !args.Contains("--normal-installation");
         }
