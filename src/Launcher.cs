@@ -155,9 +155,9 @@ class Launcher : Form
         {
             using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
                 try
-        {
-            using (var r = await Http.GetAsync(url, HttpCompletionOption.ResponseContentRead, timeout.Token)) { r.EnsureSuccessStatusCode(); return await r.Content.ReadAsByteArrayAsync(); }
-        }
+                {
+                    using (var r = await Http.GetAsync(url, HttpCompletionOption.ResponseContentRead, timeout.Token)) { r.EnsureSuccessStatusCode(); return await r.Content.ReadAsByteArrayAsync(); }
+                }
                 catch
                 {
                     // Without curl there is no fallback, so the original HttpClient error is
@@ -171,14 +171,14 @@ class Launcher : Form
         try
         {
             return await Task.Run(() =>
-        {
+            {
                 for (int attempt = 0; attempt < 3; attempt++)
                 {
-            // Forces IPv4; --fail turns HTTP errors into a non-zero exit code so an error page is
-            // never returned as chunk data.
-            var psi = new ProcessStartInfo(curl, "-4 --fail --location --silent --connect-timeout 10 --max-time 90 --output \"" + temp + "\" \"" + url + "\"") { UseShellExecute = false, CreateNoWindow = true };
-            using (var p = Process.Start(psi))
-            {
+                    // Forces IPv4; --fail turns HTTP errors into a non-zero exit code so an error page is
+                    // never returned as chunk data.
+                    var psi = new ProcessStartInfo(curl, "-4 --fail --location --silent --connect-timeout 10 --max-time 90 --output \"" + temp + "\" \"" + url + "\"") { UseShellExecute = false, CreateNoWindow = true };
+                    using (var p = Process.Start(psi))
+                    {
                         // Waits slightly longer than curl's own 90 second --max-time; a hung
                         // process is killed and counts as one of the three attempts.
                         if (!p.WaitForExit(95000))
@@ -187,10 +187,10 @@ class Launcher : Form
                             continue;
                         }
                         if (p.ExitCode == 0) return File.ReadAllBytes(temp);
-            }
+                    }
                 }
                 throw new IOException("Download timed out. Check your connection and retry.");
-        });
+            });
         }
         finally { try { File.Delete(temp); } catch { } }
     }
@@ -220,16 +220,16 @@ class Launcher : Form
                     done = release.size;
                 }
                 else using (FileStream zip = File.Create(archive))
-            foreach (Chunk c in release.chunks)
-            {
-                // Each chunk must match its signed size and SHA-256 before it is written, so a bad
-                // chunk stops the install without appending corrupt data.
-                byte[] b = await DownloadChunk(SafeUri(c.url)); if (b.Length != c.size || Sha(b) != c.sha256) throw new Exception("Downloaded file failed verification.");
-                // Progress is capped at 90% for downloading, leaving the rest for extraction;
-                // Math.Max avoids dividing by zero when the release size is 0.
-                await zip.WriteAsync(b, 0, b.Length); done += b.Length; bar.Value = (int)Math.Min(90, done * 90 / Math.Max(1, release.size));
-                status.Text = "Downloading " + release.version + " · " + bar.Value + "%";
-            }
+                    foreach (Chunk c in release.chunks)
+                    {
+                        // Each chunk must match its signed size and SHA-256 before it is written, so a bad
+                        // chunk stops the install without appending corrupt data.
+                        byte[] b = await DownloadChunk(SafeUri(c.url)); if (b.Length != c.size || Sha(b) != c.sha256) throw new Exception("Downloaded file failed verification.");
+                        // Progress is capped at 90% for downloading, leaving the rest for extraction;
+                        // Math.Max avoids dividing by zero when the release size is 0.
+                        await zip.WriteAsync(b, 0, b.Length); done += b.Length; bar.Value = (int)Math.Min(90, done * 90 / Math.Max(1, release.size));
+                        status.Text = "Downloading " + release.version + " · " + bar.Value + "%";
+                    }
             }
             // The whole archive is checked again against the signed size and hash, because the
             // embedded-archive path above skips the per-chunk checks.
@@ -257,12 +257,12 @@ class Launcher : Form
             // The launcher copy is rewritten only when it is not the running file and differs by
             // hash from it, so an identical copy is left alone.
             if (!string.Equals(Application.ExecutablePath, exe, StringComparison.OrdinalIgnoreCase) && (!File.Exists(exe) || ShaFile(exe) != ShaFile(Application.ExecutablePath)))
-            using (var thin = Assembly.GetExecutingAssembly().GetManifestResourceStream("InstalledLauncher.exe"))
-            {
-                // A smaller embedded launcher is preferred; without it the running executable
-                // itself is copied.
-                if (thin == null) File.Copy(Application.ExecutablePath, exe, true); else using (var output = File.Create(exe)) thin.CopyTo(output);
-            }
+                using (var thin = Assembly.GetExecutingAssembly().GetManifestResourceStream("InstalledLauncher.exe"))
+                {
+                    // A smaller embedded launcher is preferred; without it the running executable
+                    // itself is copied.
+                    if (thin == null) File.Copy(Application.ExecutablePath, exe, true); else using (var output = File.Create(exe)) thin.CopyTo(output);
+                }
             CreateShortcut(exe); ConfigureMerchantStartup(exe); InstallLifecycle.Register(Root, exe, release.version);
             string next = CurrentFile + ".next";
             File.WriteAllText(next, Json.Serialize(new Installation { version = release.version, path = stage }));
