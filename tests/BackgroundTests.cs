@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-/// <summary>Jobs 6 and 7: the background service started as a process, and the phone's screen commands.</summary>
+/// <summary>The background service started as a process, and the phone's screen commands.</summary>
 public class BackgroundTests
 {
     static string Serve()

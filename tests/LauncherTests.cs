@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Jobs 1, 2, 3 and 5: the launcher window, install, "Start service" and uninstall.</summary>
+/// <summary>The launcher window, install, "Start service" and uninstall.</summary>
 public class LauncherTests
 {
     static Ui Window(string root)
@@ -122,7 +122,7 @@ public class LauncherTests
     }
 }
 
-/// <summary>Job 4: the merchant control app in the root has the launcher open the merchant web app.</summary>
+/// <summary>The merchant control app in the root has the launcher open the merchant web app.</summary>
 public class MerchantControlTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Jobs 8 to 12: the items of the tray menu that MerchantRuntime builds, clicked in this process.</summary>
+/// <summary>The items of the tray menu that MerchantRuntime builds, clicked in this process.</summary>
 public class TrayTests
 {
     static string Tray(Ui ui) { return ui.Send(() => Harness.Field<NotifyIcon>(ui.App, "tray").Text); }
